@@ -25,11 +25,7 @@ namespace UnityEngine {
         }
 
         public static void Destroy(Object obj) {
-            if (obj is GameObject go) {
-                foreach (Component c in go.components.ToArray()) {
-                    Destroy(c);
-                }
-            } else if (obj is Component component) {
+            if (obj is Component component) {
                 component.gameObject.components.Remove(component);
                 Engine.components.Remove(component);
                 if (component is MonoBehaviour b) {
