@@ -188,8 +188,8 @@ namespace RexClimb {
             }
             // If the character is sprinting on the ground when climbing ends, the started
             // particles are left running because normal sprinting would play them anyway.
-            bool repeatOff = body.isSprinting && motor && motor.isGrounded;
-            if (!repeatOff) {
+            bool sprintingOnGround = body.isSprinting && motor && motor.isGrounded;
+            if (!sprintingOnGround) {
                 foreach (ParticleSystem ps in startedParticles) {
                     if (ps) {
                         ps.Stop(true, ParticleSystemStopBehavior.StopEmitting);
@@ -209,7 +209,7 @@ namespace RexClimb {
             bool shouldOn = active && ClimbDebug.ForceSound;
             // The game's sound object counts as on by its own active flag, not its hierarchy
             // state.
-            bool golemOn = sprintSound && sprintSound.activeSelf;
+            bool gameSoundOn = sprintSound && sprintSound.activeSelf;
             if (shouldOn) {
                 soundActiveTime += dt;
                 soundInactiveTime = 0f;
@@ -217,7 +217,7 @@ namespace RexClimb {
                 soundInactiveTime += dt;
                 soundActiveTime = 0f;
             }
-            if (golemOn) {
+            if (gameSoundOn) {
                 gameOffTime = 0f;
             } else {
                 gameOffTime += dt;
@@ -229,7 +229,7 @@ namespace RexClimb {
             // Once on, the copy stays on until the game's own sound turns on or climbing has been
             // off for the stop delay; once off, it needs both climbing and the game's sound being
             // off for longer than the start delay.
-            bool want = isOn ? (!golemOn && soundInactiveTime < SoundStopDelay)
+            bool want = isOn ? (!gameSoundOn && soundInactiveTime < SoundStopDelay)
                              : (soundActiveTime > SoundStartDelay && gameOffTime > SoundStartDelay);
             if (want != isOn) {
                 soundClone.SetActive(want);
@@ -323,11 +323,11 @@ namespace RexClimb {
             // LookRotation points the model's forward up the wall and its up along the wall
             // normal; restRot is applied last so any built-in tilt of the rest pose is kept
             // against the wall.
-            Quaternion target2 = (Quaternion.LookRotation(vertical, finalNormal) * spin) * restRot;
+            Quaternion wallRot = (Quaternion.LookRotation(vertical, finalNormal) * spin) * restRot;
 
             // The rest pose is blended from the body-relative pose toward the wall pose; at blend
             // 0.5 the model sits halfway between the two rotations.
-            Quaternion desiredRot = Quaternion.Slerp(bodyRot * restRot, target2, blend);
+            Quaternion desiredRot = Quaternion.Slerp(bodyRot * restRot, wallRot, blend);
             // restOffset was stored in body space; undoing restRot turns it into a model-local
             // offset, so rotating it by desiredRot keeps the body-to-model offset consistent with
             // the new rotation.
