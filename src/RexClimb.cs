@@ -474,13 +474,13 @@ namespace RexClimb
                     aim = transform.forward;
                     aim.y = 0f;
                 }
-                if (aim.sqrMagnitude < 0.001f || !ProbeWall(aim.normalized, out Vector3 detected, out float detectedShallow))
+                if (aim.sqrMagnitude < 0.001f || !ProbeWall(aim.normalized, out Vector3 detectedNormal, out _))
                 {
                     remoteCandidateTimer = 0f;
                     return;
                 }
                 remoteCandidateTimer += dt;
-                wallNormal = detected;
+                wallNormal = detectedNormal;
                 // About 0.15 s of continuous wall contact is needed, so a sprint jump past a wall
                 // is not taken as a climb.
                 if (remoteCandidateTimer >= RemoteStartTime)
@@ -494,14 +494,14 @@ namespace RexClimb
                 return;
             }
 
-            bool wallFound = ProbeWall(-wallNormal, out Vector3 corrected, out float correctedShallow);
+            bool wallFound = ProbeWall(-wallNormal, out Vector3 corrected, out _);
             if (!wallFound)
             {
                 Vector3 flat = -wallNormal;
                 flat.y = 0f;
                 if (flat.sqrMagnitude > 0.001f)
                 {
-                    wallFound = ProbeWall(flat.normalized, out corrected, out correctedShallow);
+                    wallFound = ProbeWall(flat.normalized, out corrected, out _);
                 }
             }
             if (wallFound)
@@ -517,7 +517,7 @@ namespace RexClimb
 
             // Example: moveSpeed 7 gives a threshold of -9.1, a fall faster than any climb command
             // would produce.
-            bool hitRock = remoteVel.y < -body.moveSpeed * RemoteFallSpeedFactor;
+            bool fallingFast = remoteVel.y < -body.moveSpeed * RemoteFallSpeedFactor;
             if (body.isSprinting)
             {
                 remoteNotSprintTimer = 0f;
@@ -528,7 +528,7 @@ namespace RexClimb
             }
             // A short non-sprint gap of up to 0.25 s is tolerated, because the sprint flag can
             // flicker on remote bodies.
-            if (grounded || hitRock || remoteNotSprintTimer > RemoteStopSprintTime || timeSinceWall > RemoteLostWallTime)
+            if (grounded || fallingFast || remoteNotSprintTimer > RemoteStopSprintTime || timeSinceWall > RemoteLostWallTime)
             {
                 isClimbing = false;
                 remoteCandidateTimer = 0f;
@@ -599,18 +599,18 @@ namespace RexClimb
             float upFactor = 1f;
             float lateralSign = 0f;
             Vector3 right = Vector3.zero;
-            Vector3 wallUp = wallNormal;
-            wallUp.y = 0f;
+            Vector3 flatNormal = wallNormal;
+            flatNormal.y = 0f;
             Vector3 moveDir = body.inputBank.moveVector;
             moveDir.y = 0f;
             Vector3 aimDir = body.inputBank.aimDirection;
             aimDir.y = 0f;
-            if (wallUp.sqrMagnitude > 0.001f && moveDir.sqrMagnitude > 0.001f)
+            if (flatNormal.sqrMagnitude > 0.001f && moveDir.sqrMagnitude > 0.001f)
             {
-                wallUp.Normalize();
+                flatNormal.Normalize();
                 // right is horizontal and lies along the wall face, so lateral input moves across
                 // the wall and never into or away from it.
-                right = Vector3.Cross(Vector3.up, wallUp);
+                right = Vector3.Cross(Vector3.up, flatNormal);
                 lateralSign = Mathf.Clamp(Vector3.Dot(moveDir, right), -1f, 1f);
 
                 // The climb only continues while aimed at the wall, and it scales with how
