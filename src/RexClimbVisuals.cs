@@ -222,9 +222,6 @@ namespace RexClimb {
             } else {
                 gameOffTime += dt;
             }
-            // Start: our state needs to have been on for a while AND the game's object must have
-            // stayed off.
-            // Stop: the game's object turned on, or our state has been off for longer than the stop delay.
             bool isOn = soundClone.activeSelf;
             // Once on, the copy stays on until the game's own sound turns on or climbing has been
             // off for the stop delay; once off, it needs both climbing and the game's sound being
@@ -403,7 +400,7 @@ namespace RexClimb {
                         // A field that throws when read is logged with an empty value instead of
                         // stopping the dump.
                         try { v = f.GetValue(body.modelLocator); } catch { }
-                        sb.AppendLine($"  ModelLocator.{f.Name} = {(v != null ? v.ToString() : null)}");
+                        sb.AppendLine($"  ModelLocator.{f.Name} = {v}");
                     }
                 }
             }
